@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace UITweaks.InscryptionWarning
+{
+    /// <summary>Marker component.</summary>
+    internal sealed class SharedNodeMarker : MonoBehaviour { }
+}
