@@ -15,7 +15,7 @@ namespace UITweaks.TitanTransitions;
 ///   leaving a battle ends the run as a victory.
 /// - <b>Sped up</b>: the Titan battle's opening, the Titan's arrival, the floors it tears down,
 ///   its kill cam and a victory lap that is not skipped run <c>SpeedFactor</c> times faster.</summary>
-internal static class TitanTransitions
+internal static partial class TitanTransitions
 {
     internal const string Section = "TitanTransitions";
 
@@ -28,8 +28,8 @@ internal static class TitanTransitions
     public static void Init(ConfigFile config)
     {
         Enabled = config.Bind(Section, "Enabled", true,
-            "Skip the map's run-up to the Titan and its victory lap after the Titan falls, "
-            + "and speed the Titan's arrival, the floors it destroys and its death up in the battle.");
+            "Skip the fight-or-leave event's closing page after Venture Forth, the map's run-up to the Titan "
+            + "and its victory lap after the Titan falls, and speed the Titan's arrival, the floors it destroys and its death up in the battle.");
         speedFactor = config.Bind(Section, "SpeedFactor", 5.0f,
             new ConfigDescription("How many times faster the sped-up sequences run. 1 is the game's own pace.",
                 new AcceptableValueRange<float>(1f, 20f)));
