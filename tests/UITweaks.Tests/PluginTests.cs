@@ -75,6 +75,9 @@ public class PluginTests(PluginFixture fixture)
 
             File.Delete(path);
             fixture.StepUntilLogged("Could not reload the config file: ");
+            // The plug-in goes on: the file's next change is reloaded.
+            File.WriteAllText(path, original);
+            fixture.StepUntilLogged("Config reloaded.");
         }
         finally
         {
