@@ -244,9 +244,10 @@ internal static class JudgesScalesHandSelection
             }
             Color current = graphic.color;
             // With dontTintColoredGraphics set, only graphics that are white, in the previous pick
-            // colour or in the tinter's own colour are recoloured, so coloured art keeps its
-            // colour.
-            if (!keepColored || current == Color.white || current == previous || current == tintColor)
+            // colour (its RGB: the graphic kept its own alpha) or in the tinter's own colour are
+            // recoloured, so coloured art keeps its colour.
+            if (!keepColored || current == Color.white
+                || current == new Color(previous.r, previous.g, previous.b, current.a) || current == tintColor)
             {
                 Color target = colour ?? Color.white;
                 // The graphic's own alpha is kept; only the RGB takes the tint.

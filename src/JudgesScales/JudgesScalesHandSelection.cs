@@ -269,8 +269,10 @@ namespace UITweaks.JudgesScales
                 }
                 Color prior = graphic.color;
                 // With dontTintColoredGraphics set, only graphics that are white, in the previous
-                // tint, or in the tinter's own colour are repainted. Others keep their colour.
-                if (!dontTintColored || prior == Color.white || prior == previous || prior == themeColor)
+                // tint (its RGB: the graphic kept its own alpha), or in the tinter's own colour are
+                // repainted. Others keep their colour.
+                if (!dontTintColored || prior == Color.white
+                    || prior == new Color(previous.r, previous.g, previous.b, prior.a) || prior == themeColor)
                 {
                     Color flat = colour ?? Color.white;
                     graphic.color = new Color(flat.r, flat.g, flat.b, prior.a);

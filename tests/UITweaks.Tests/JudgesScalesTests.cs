@@ -126,6 +126,14 @@ public class JudgesScalesTests(PluginFixture fixture)
                 Assert.Equal(new Color(1f, 1f, 1f, 0.5f), Art(Hand[1]));
             }
         }
+        using (fixture.Set("JudgesScales", "SelectedCardTint", "FF000080"))
+        {
+            Hand[2].cardFrontTinter.dontTintColoredGraphics = true;
+            Selection.SelectCard(Hand[2]);
+            Assert.Equal(Color.red, Art(Hand[2]));
+            Selection.SelectCard(Hand[2]);
+            Assert.Equal(Color.white, Art(Hand[2]));
+        }
         Click(Selection.cancelButton);
     }
 
