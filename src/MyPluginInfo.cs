@@ -1,7 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-
 namespace UITweaks
 {
     public static class MyPluginInfo

@@ -1,10 +1,7 @@
 using BepInEx.Configuration;
 using HarmonyLib;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
-using System.Reflection.Emit;
-using UnityEngine;
 using UnityEngine.UI;
 
 namespace UITweaks.DeckColumns

@@ -1,7 +1,3 @@
-using BepInEx.Configuration;
-using HarmonyLib;
-using System.Reflection.Emit;
-
 namespace UITweaks.ForgeSmartToggle
 {
     /// <summary>

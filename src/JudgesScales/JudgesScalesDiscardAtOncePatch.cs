@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using ShinyShoe;
-using TMPro;
-using UnityEngine;
 
 namespace UITweaks.JudgesScales;
 

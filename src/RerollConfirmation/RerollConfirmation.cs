@@ -3,7 +3,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
-using UnityEngine;
 
 namespace UITweaks.RerollConfirmation
 {

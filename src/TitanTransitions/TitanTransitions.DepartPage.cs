@@ -1,6 +1,4 @@
-using BepInEx.Configuration;
 using HarmonyLib;
-using UnityEngine;
 
 namespace UITweaks.TitanTransitions
 {
