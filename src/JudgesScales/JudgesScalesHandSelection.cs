@@ -93,10 +93,10 @@ namespace UITweaks.JudgesScales
         /// </summary>
         internal static List<(int index, CardState card)> SelectedByHandIndexDescending()
         {
-            List<(int, CardState)> input = new List<(int, CardState)>();
+            List<(int, CardState)> picked = new List<(int, CardState)>();
             if (Hand == null)
             {
-                return input;
+                return picked;
             }
             List<CardUI> cardUIs = Hand.GetCardUIList();
             // Example: with picks at indices 1 and 3 of five cards, this yields 3 then 1. Removing
@@ -105,10 +105,10 @@ namespace UITweaks.JudgesScales
             {
                 if (IsSelected(cardUIs[i]))
                 {
-                    input.Add((i, cardUIs[i].GetCardState()));
+                    picked.Add((i, cardUIs[i].GetCardState()));
                 }
             }
-            return input;
+            return picked;
         }
 
         /// <summary>

@@ -161,11 +161,11 @@ namespace UITweaks.RerollConfirmation
                 : otherShopThreshold.Value;
 
             // With no save manager there is no discount.
-            bool markered = saveManager != null &&
-                Enumerable.Any(saveManager.GetAllRelics(), relic => relic.GetAssetName() == GuildMarkerRelicAssetKey);
+            bool hasGuildMarker = saveManager != null &&
+                saveManager.GetAllRelics().Any(relic => relic.GetAssetName() == GuildMarkerRelicAssetKey);
             // Math.Round rounds halves to even. Example: 135 × 0.75 = 101.25 gives 101, and 90 ×
             // 0.75 = 67.5 gives 68.
-            return markered ? (int)Math.Round(threshold * GuildMarkerDiscountMultiplier) : threshold;
+            return hasGuildMarker ? (int)Math.Round(threshold * GuildMarkerDiscountMultiplier) : threshold;
         }
     }
 }
