@@ -18,7 +18,6 @@ internal static class JudgesScalesDiscardAtOncePatch
         {
             return true;
         }
-        // A replay plays its recorded entries back through the game's own flow
         ReplayManager replay = AllGameManagers.Instance?.GetReplayManager();
         // Replays go through the game's own flow so the recorded one-at-a-time entries play back
         // as recorded.
