@@ -14,7 +14,7 @@ namespace UITweaks
     /// A feature whose standalone plugin is also loaded steps aside, so the same patches are never applied
     /// twice. The standalone guids are soft dependencies, so those plugins are loaded first.
     /// </summary>
-    [BepInPlugin("ValviVio.UITweaks", "UITweaks", "0.2.0")]
+    [BepInPlugin(MyPluginInfo.PLUGIN_GUID, MyPluginInfo.PLUGIN_NAME, "0.2.0")]
     [BepInDependency("ForgeSmartToggle", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("ValviVio.ForgeSmartToggle", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("InscryptionWarning", BepInDependency.DependencyFlags.SoftDependency)]
@@ -27,7 +27,7 @@ namespace UITweaks
         /// Replaced in Awake by the plugin's own logger. The initial source only keeps earlier uses
         /// from finding a null.
         /// </summary>
-        internal static ManualLogSource Logger = new ManualLogSource("ValviVio.UITweaks");
+        internal static ManualLogSource Logger = new ManualLogSource(MyPluginInfo.PLUGIN_GUID);
 
         private const float ConfigPollSeconds = 1f;
         private DateTime configWriteTime;
